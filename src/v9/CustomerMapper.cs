@@ -73,7 +73,10 @@ namespace QBPOSHooks.v9
 			if (listId == 0)
 				rq = new XElement("CustomerAdd");
 			else
+			{
 				rq = new XElement("CustomerMod");
+				rq.Add(new XElement("ListID", listId));
+			}
 
 			rq.Add(new XElement("CustomerID", customer.AccountNumber));
 
@@ -160,6 +163,10 @@ namespace QBPOSHooks.v9
 			list.Add(new XAttribute("iterator", "Start"));
 
 			list.Add(new XElement("MaxReturned", "100"));
+			list.Add(new XElement("FullNameFilter",
+				new XElement("MatchStringCriterion", "Equal"),
+				new XElement("FullName", fullName))
+			);
 
 			string request = @"<?xml version=""1.0"" ?><?qbposxml version=""3.0""?>" + msgs.ToString();
 			string response = this.Service.ProcessRequest(request);

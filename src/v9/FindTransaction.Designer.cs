@@ -120,7 +120,6 @@ namespace QBPOSHooks.v9
             // 
             // searchButton
             // 
-            this.searchButton.DialogResult = System.Windows.Forms.DialogResult.OK;
             this.searchButton.Enabled = false;
             this.searchButton.Location = new System.Drawing.Point(139, 185);
             this.searchButton.Name = "searchButton";

@@ -197,7 +197,7 @@ namespace QBPOSHooks.v9
             newProduct.CoreData.PriceLevelC = productEl.GetQBDecimal("Price4") ?? 0;
             newProduct.CoreData.MSRP = productEl.GetQBDecimal("MSRP") ?? 0;
             // A missing rewards flag counts as eligible, which gives NoDiscounts = false.
-            newProduct.CoreData.NoDiscounts = !(productEl.GetQBBool("IsEligbleForRewards") ?? true);
+            newProduct.CoreData.NoDiscounts = !(productEl.GetQBBool("IsEligibleForRewards") ?? true);
             newProduct.CoreData.PrimarySupplier = productEl.GetQBString("VendorCode");
             newProduct.CoreData.ReorderPoint = productEl.GetQBDecimal("ReorderPoint") ?? 0;
             newProduct.CoreData.Type = GetQBItemType(productEl.GetQBString("ItemType"));
