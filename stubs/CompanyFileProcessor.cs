@@ -97,6 +97,11 @@ namespace Stubs
             {
                 throw new InvalidOperationException("The request " + name + " is not supported.");
             }
+            var department = _company.Elements("DepartmentRet").FirstOrDefault(d => (string)d.Element("ListID") == (string)record.Element("DepartmentListID"));
+            if (department != null)
+            {
+                record.SetElementValue("DepartmentCode", (string)department.Element("DepartmentCode"));
+            }
             _company.Save(_path);
             rs.Add(new XElement(record));
             SetStatus(rs, 0, "Info", "Status OK");

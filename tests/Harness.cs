@@ -100,7 +100,7 @@ namespace Tests
                 },
                 logViewer =>
                 {
-                    log = logViewer.Get<TextBox>("logTextBox").Lines;
+                    log = logViewer.Get<ListBox>("logListBox").Items.Cast<string>().ToArray();
                     logViewer.Close();
                 });
             return log;

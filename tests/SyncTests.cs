@@ -158,7 +158,7 @@ namespace Tests
                 messageBox => messageBox.Close(),
                 logViewer =>
                 {
-                    log = logViewer.Get<System.Windows.Forms.TextBox>("logTextBox").Lines;
+                    log = logViewer.Get<System.Windows.Forms.ListBox>("logListBox").Items.Cast<string>().ToArray();
                     logViewer.Close();
                 });
 

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace QBPOSHooks.v9
@@ -9,14 +10,14 @@ namespace QBPOSHooks.v9
     /// </summary>
     public class LogViewer : Form
     {
-        private TextBox logTextBox;
+        private ListBox logListBox;
         private Button closeButton;
 
         public LogViewer()
         {
-            logTextBox = new TextBox { Name = "logTextBox", Multiline = true, ReadOnly = true, WordWrap = false, ScrollBars = ScrollBars.Both, Dock = DockStyle.Fill };
+            logListBox = new ListBox { Name = "logListBox", HorizontalScrollbar = true, IntegralHeight = false, Dock = DockStyle.Fill };
             closeButton = new Button { Name = "closeButton", Text = "Close", DialogResult = DialogResult.Cancel, Dock = DockStyle.Bottom };
-            Controls.Add(logTextBox);
+            Controls.Add(logListBox);
             Controls.Add(closeButton);
             CancelButton = closeButton;
             ClientSize = new Size(640, 400);
@@ -26,8 +27,8 @@ namespace QBPOSHooks.v9
 
         public ICollection<string> Logs
         {
-            get { return logTextBox.Lines; }
-            set { logTextBox.Lines = new List<string>(value).ToArray(); }
+            get { return logListBox.Items.Cast<string>().ToList(); }
+            set { logListBox.Items.AddRange(value.ToArray()); }
         }
     }
 }

@@ -76,7 +76,6 @@ namespace LorlaVel.POSConnector.Core
             _customer = CurrentClient.LoadCustomer(id);
             customerLabel.Text = (_customer.FirstName + " " + _customer.LastName).Trim();
             okButton.Enabled = true;
-            AcceptButton = okButton;
         }
 
         private void okButton_Click(object sender, EventArgs e)
