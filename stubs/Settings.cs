@@ -18,18 +18,23 @@ namespace LorlaVel.VSFramework.Configuration
     public abstract class Settings
     {
         readonly Dictionary<string, string> _values = new Dictionary<string, string>();
-        readonly string _path;
+        readonly Level _level;
 
         protected Settings(Level level)
         {
-            _path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LorlaVel", level.ToString(), GetType().Name + ".xml");
+            _level = level;
+        }
+
+        string FilePath
+        {
+            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LorlaVel", _level.ToString(), GetType().Name + ".xml"); }
         }
 
         public void Load()
         {
-            if (File.Exists(_path))
+            if (File.Exists(FilePath))
             {
-                foreach (var value in XElement.Load(_path).Elements("Value"))
+                foreach (var value in XElement.Load(FilePath).Elements("Value"))
                 {
                     _values[(string)value.Attribute("name")] = value.Value;
                 }
@@ -38,8 +43,8 @@ namespace LorlaVel.VSFramework.Configuration
 
         public void Save()
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(_path));
-            new XElement("Settings", _values.Select(v => new XElement("Value", new XAttribute("name", v.Key), v.Value))).Save(_path);
+            Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
+            new XElement("Settings", _values.Select(v => new XElement("Value", new XAttribute("name", v.Key), v.Value))).Save(FilePath);
         }
 
         /// <summary>
