@@ -28,6 +28,21 @@ namespace Tests
             Assert.Equal(20.40m, transaction.TransactionPayments.Single().Amount);
         }
 
+        [Theory]
+        [InlineData("Sales", 1)]
+        [InlineData("Return", -1)]
+        public void ALineDiscountIsSpreadPerUnitOnTopOfThePrice(string type, int sign)
+        {
+            var receipt = XElement.Parse("<SalesReceiptRet><SalesReceiptType>" + type + "</SalesReceiptType>"
+                + "<SalesReceiptItemRet><ALU>KITE</ALU><Qty>2</Qty><Price>8.50</Price><Discount>3.00</Discount></SalesReceiptItemRet></SalesReceiptRet>");
+
+            var line = new SalesTransMapper(new Scratch("").Host.Processor).LoadQBTransaction(1, 1, "1.30", receipt).TransactionLines.Single();
+
+            Assert.Equal(2 * sign, line.Quantity);
+            Assert.Equal(1.50m, line.Discount);
+            Assert.Equal(10.00m, line.Price);
+        }
+
         [Fact]
         public void AnAllDigitOrEmptyAluGivesTheItemNumberAsLookupCode()
         {
@@ -52,6 +67,16 @@ namespace Tests
             var product = new ProductMapper(new Scratch("").Host.Processor).LoadQBProduct(new SyncProfile(), item);
 
             Assert.True(product.CoreData.NoDiscounts);
+        }
+
+        [Fact]
+        public void AnItemWithoutPrice1LoadsWithABasePriceOfZero()
+        {
+            var item = XElement.Parse("<ItemInventoryRet><ALU>KITE</ALU><Price2>5</Price2></ItemInventoryRet>");
+
+            var product = new ProductMapper(new Scratch("").Host.Processor).LoadQBProduct(new SyncProfile(), item);
+
+            Assert.Equal(0m, product.CoreData.BasePrice);
         }
 
         [Fact]

@@ -26,6 +26,21 @@ namespace Tests
             Assert.Equal("Bob", customers.Single(c => c.ExternalId == "21").FirstName);
             Assert.Equal(new DateTime(2026, 12, 3, 12, 0, 0), scratch.Director.Profiles[0].LastImportDate);
         }
+
+        [Fact]
+        public void WhenThePointOfSaleIsMasterACustomerLinkedByListIdIsSavedUnderItsNewAccountNumber()
+        {
+            var director = NewDirector(Profile(SyncEntityName.Customer, SyncEntityDirection.Import, SyncMaster.Master));
+            director.Customers.Add(new Customer { Id = 9, AccountNumber = "C101", ExternalId = "21" });
+            var scratch = new Scratch(
+                "<CustomerRet><ListID>21</ListID><TimeModified>2026-12-03T12:00:00</TimeModified><CustomerID>C102</CustomerID></CustomerRet>", director);
+
+            scratch.Sync("syncCustomerCheckBox");
+
+            var customer = scratch.Director.Customers.Single();
+            Assert.Equal(9, customer.Id);
+            Assert.Equal("C102", customer.AccountNumber);
+        }
     
         [Fact]
         public void ProductsAndDeletesGoToTheDirectorWhenThePointOfSaleIsMaster()
@@ -55,7 +70,7 @@ namespace Tests
             director.Products.Add(new Product
             {
                 Id = 3, LookupCode = "KITE",
-                CoreContent = new ProductCoreContent { Name = "Box Kite", Description = "Blue" },
+                CoreContent = new ProductCoreContent { Name = "Box Kite with a long ribbon tail", Description = "Blue" },
                 CoreData = new ProductCoreData { BasePrice = 25 },
             });
             director.Products.Add(new Product
@@ -72,7 +87,7 @@ namespace Tests
 
             Assert.Contains("Status: Product sync from director complete: Processed: 2, Updates: 2, Errors: 0", log);
             var items = scratch.Company.Elements("ItemInventoryRet").ToList();
-            Assert.Equal("Box Kite", (string)items.Single(i => (string)i.Element("ListID") == "10").Element("Desc1"));
+            Assert.Equal("Box Kite with a long ribbon ta", (string)items.Single(i => (string)i.Element("ListID") == "10").Element("Desc1"));
             var ball = items.Single(i => (string)i.Element("ALU") == "BALL");
             Assert.Equal("false", (string)ball.Element("IsEligibleForRewards"));
             Assert.Equal("1", (string)ball.Element("DepartmentListID"));
@@ -113,28 +128,52 @@ namespace Tests
         [Fact]
         public void InventoryComesFromTheDirectorAndOnHandCountsGoBack()
         {
-            var director = NewDirector(Profile(SyncEntityName.Inventory, SyncEntityDirection.Import | SyncEntityDirection.Export, SyncMaster.Slave));
+            var profile = Profile(SyncEntityName.Inventory, SyncEntityDirection.Import | SyncEntityDirection.Export, SyncMaster.Slave);
+            var director = NewDirector(profile);
             director.Products.Add(new Product { Id = 3, LookupCode = "KITE", ExternalId = "10" });
             director.InventoryTransactions.Add(new InventoryTransactionEx
             {
                 Id = 6, LocationCode = "MAIN-STOCK", SourceStoreCode = "WH", Movement = InventoryMovementType.ExternalCount,
                 LastChange = new DateTime(2026, 12, 1), Products = new[] { new InventoryTransactionProduct { LookupCode = "KITE", Quantity = 6 } },
             });
+            // Its product is not in the point of sale, so it fails and is read again next time.
+            director.InventoryTransactions.Add(new InventoryTransactionEx
+            {
+                Id = 7, LocationCode = "MAIN-STOCK", SourceStoreCode = "WH", Movement = InventoryMovementType.ExternalCount,
+                LastChange = new DateTime(2026, 12, 2), Products = new[] { new InventoryTransactionProduct { LookupCode = "NONE", Quantity = 1 } },
+            });
             var scratch = new Scratch("", director);
 
             var log = scratch.Sync("syncInventoryTransCheckBox");
 
-            Assert.Contains("Status: Inventory transaction sync from director complete: Processed: 1, Updates: 1, Errors: 0", log);
+            Assert.Contains("Status: Inventory transaction sync from director complete: Processed: 2, Updates: 1, Errors: 1", log);
+            Assert.Equal(profile.LastExportDate, scratch.Director.Profiles[0].LastExportDate);
             Assert.Contains("Status: Inventory reset complete: Processed: 1, Updates: 1, Errors: 0", log);
             var company = scratch.Company;
             Assert.Equal("18", (string)company.Element("ItemInventoryRet").Element("OnHandStore01"));
             var adjustment = company.Element("InventoryQtyAdjustmentRet");
             var transactions = scratch.Director.InventoryTransactions;
             Assert.Equal("InvAdj/" + (string)adjustment.Element("TxnID"), transactions[0].ExternalId);
-            var reset = transactions[1];
+            var reset = transactions[2];
             Assert.Equal(InventoryMovementType.ExternalCount, reset.Movement);
             Assert.Equal("MAIN", reset.SourceStoreCode);
             Assert.Equal(18, reset.Products.Single().Quantity);
+        }
+
+        [Fact]
+        public void AfterRegistrationThrowsTheDialogCanSyncAgainOrClose()
+        {
+            var scratch = new Scratch("");
+            System.IO.File.WriteAllText(Environment.GetEnvironmentVariable("DIRECTOR_DATA"), "<broken");
+
+            Ui.Drive(() => scratch.Host.AccessPoint("lorlaVel Synchronization").Execute(null),
+                form =>
+                {
+                    Assert.ThrowsAny<InvalidOperationException>(() => form.Get<System.Windows.Forms.Button>("syncButton").PerformClick());
+                    Assert.True(form.Get<System.Windows.Forms.Button>("syncButton").Enabled);
+                    form.Get<System.Windows.Forms.Button>("cancelButton").PerformClick();
+                    Assert.Equal(System.Windows.Forms.DialogResult.Cancel, form.DialogResult);
+                });
         }
 
         [Fact]

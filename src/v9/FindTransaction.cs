@@ -83,15 +83,22 @@ namespace QBPOSHooks.v9
         private void transactionNumberTextBox_TextChanged(object sender, EventArgs e)
         {
             searchButton.Enabled = (transactionNumberTextBox.Text.Length > 0);
+            // A new number is searched for first.
+            AcceptButton = searchButton;
         }
 
         private void transactionIdTextBox_TextChanged(object sender, EventArgs e)
         {
-            // Once an ID is present, Enter confirms with OK instead of searching again.
+            // Once an ID is present, Enter confirms with OK instead of searching again; without
+            // one it searches.
             okButton.Enabled = (transactionIdTextBox.Text.Length > 0);
             if (okButton.Enabled)
             {
                 AcceptButton = okButton;
+            }
+            else
+            {
+                AcceptButton = searchButton;
             }
         }
 

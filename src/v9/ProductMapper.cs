@@ -189,9 +189,8 @@ namespace QBPOSHooks.v9
             newProduct.CoreContent.WebAlias = productEl.GetQBString("WebDesc");
 
             newProduct.CoreData = new ProductCoreData();
-            // Price1 is the only price read with .Value; the other prices use ?? 0 and fall back
-            // to 0 when the value is missing.
-            newProduct.CoreData.BasePrice = productEl.GetQBDecimal("Price1").Value;
+            // A missing price falls back to 0.
+            newProduct.CoreData.BasePrice = productEl.GetQBDecimal("Price1") ?? 0;
             newProduct.CoreData.PriceLevelA = productEl.GetQBDecimal("Price2") ?? 0;
             newProduct.CoreData.PriceLevelB = productEl.GetQBDecimal("Price3") ?? 0;
             newProduct.CoreData.PriceLevelC = productEl.GetQBDecimal("Price4") ?? 0;
@@ -509,7 +508,7 @@ namespace QBPOSHooks.v9
                 }
                 // The comparison is an exact, case-sensitive string match. For example, a lookup
                 // code of "0042" does not match an item number returned as "42".
-                if (!qbProductEl.GetQBString("ItemNumber").Equals(product.LookupCode))
+                if (!String.Equals(qbProductEl.GetQBString("ItemNumber"), product.LookupCode))
                 {
                     log.TraceMessage(TraceLevel.Error, "Product lookup code ({0}) is all numeric, but does not match the item number. Update failed.", listId);
                     return false;
@@ -535,8 +534,8 @@ namespace QBPOSHooks.v9
             // 		Secondary Description. Wd3Desc fields are provided for symmetry: QBPOS offers 
             // 		function and display for Web Alias as well.
 
-            itemInventoryModEl.Add(new XElement("Desc1", product.CoreContent.Name));
-            itemInventoryModEl.Add(new XElement("Desc2", product.CoreContent.Description));
+            itemInventoryModEl.Add(new XElement("Desc1", EnforceStringSize(product.CoreContent.Name, 30)));
+            itemInventoryModEl.Add(new XElement("Desc2", EnforceStringSize(product.CoreContent.Description, 30)));
             itemInventoryModEl.Add(new XElement("WebDesc", product.CoreContent.WebAlias));
 
             itemInventoryModEl.Add(new XElement("IsWebItem", product.CoreContent.WebEnabled));

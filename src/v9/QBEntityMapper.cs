@@ -17,11 +17,11 @@ namespace QBPOSHooks.v9
         }
 
         /// <summary>
-        /// Truncates to at most length characters; a null value throws here.
+        /// Truncates to at most length characters; a null value stays null.
         /// </summary>
         protected static string EnforceStringSize(string value, int length)
         {
-            if (value.Length > length)
+            if (value != null && value.Length > length)
             {
                 value = value.Substring(0, length);
             }

@@ -112,8 +112,9 @@ namespace QBPOSHooks.v9
                 if (isReturn) line.Quantity = -line.Quantity;
                 // The line Discount is treated as a line total and spread per unit, with a
                 // quantity of 0 divided by 1 instead. Example: Discount 3.00 on Qty 2 gives 1.50
-                // per unit, and a post-discount Price of 8.50 becomes 10.00 pre-discount.
-                line.Discount = (itemELement.GetQBDecimal("Discount") ?? 0M) / (line.Quantity != 0 ? line.Quantity : 1);
+                // per unit, and a post-discount Price of 8.50 becomes 10.00 pre-discount. A
+                // return's negated quantity divides as its size, so the same holds for returns.
+                line.Discount = (itemELement.GetQBDecimal("Discount") ?? 0M) / (line.Quantity != 0 ? Math.Abs(line.Quantity) : 1);
                 line.Price = (itemELement.GetQBDecimal("Price") ?? 0M) + line.Discount; // QB is post discount price, we use pre discount price
                 line.FullPrice = line.Price;
                 // Line taxes are summed into tax so the header TaxAmount can be reconciled after

@@ -413,36 +413,42 @@ namespace QBPOSHooks.v9
             Updated = 0;
             Errors = 0;
 
-            // If registration fails, no step runs and the status label keeps its previous text.
-            if (RegisterConnector())
+            try
             {
-                // The steps run in this fixed order; each returns at once if an earlier step was
-                // cancelled.
-                if (syncCustomerCheckBox.Checked)
+                // If registration fails, no step runs and the status label keeps its previous text.
+                if (RegisterConnector())
                 {
-                    SyncCustomers();
-                }
-                if (syncProductsCheckBox.Checked)
-                {
-                    SyncProducts();
-                }
-                if (syncSalesTransCheckBox.Checked)
-                {
-                    SyncSalesTransactions();
-                }
-                if (syncInventoryTransCheckBox.Checked)
-                {
-                    SyncInventoryTransactions();
-                }
+                    // The steps run in this fixed order; each returns at once if an earlier step was
+                    // cancelled.
+                    if (syncCustomerCheckBox.Checked)
+                    {
+                        SyncCustomers();
+                    }
+                    if (syncProductsCheckBox.Checked)
+                    {
+                        SyncProducts();
+                    }
+                    if (syncSalesTransCheckBox.Checked)
+                    {
+                        SyncSalesTransactions();
+                    }
+                    if (syncInventoryTransCheckBox.Checked)
+                    {
+                        SyncInventoryTransactions();
+                    }
 
-                this.statusLabel.Text = string.Format("Status: Complete (Processed: {0}, Updated: {1}, Errors: {2})", Processed, Updated, Errors);
-                _log.TraceMessage(TraceLevel.Status, "Sync Complete at {3} (Processed: {0}, Updated: {1}, Errors: {2})", Processed, Updated, Errors, DateTime.Now);
+                    this.statusLabel.Text = string.Format("Status: Complete (Processed: {0}, Updated: {1}, Errors: {2})", Processed, Updated, Errors);
+                    _log.TraceMessage(TraceLevel.Status, "Sync Complete at {3} (Processed: {0}, Updated: {1}, Errors: {2})", Processed, Updated, Errors, DateTime.Now);
+                }
             }
-
-            // Restored after completion or cancel so the form can run again or be closed.
-            _processing = false;
-            this.cancelButton.Text = "Close";
-            this.syncButton.Enabled = true;
+            finally
+            {
+                // Restored after completion, cancel or an exception so the form can run again or
+                // be closed.
+                _processing = false;
+                this.cancelButton.Text = "Close";
+                this.syncButton.Enabled = true;
+            }
         }
 
         /// <summary>
@@ -844,7 +850,10 @@ namespace QBPOSHooks.v9
                             continue;
                         }
                         // see if it matches by account number...
-                        bCustomerId = SyncService.CustomerIdFromBusinessKey(item.Element("CustomerID").Value);
+                        if (bCustomerId == 0)
+                        {
+                            bCustomerId = SyncService.CustomerIdFromBusinessKey(item.Element("CustomerID").Value);
+                        }
                         // A business-key match gets the ListID set as its external id, so later
                         // runs match it at the first lookup.
                         if (bCustomerId != 0 && profile.Master != SyncMaster.Master)
@@ -1396,14 +1405,14 @@ namespace QBPOSHooks.v9
             {
                 SyncInventoryTransactionsFromDirector(profile);
                 var now = DateTime.UtcNow;
-                SyncService.SetEntitySyncStatus(SyncEntityName.Inventory, now, null, now, 0, null);
+                SyncService.SetEntitySyncStatus(SyncEntityName.Inventory, null, null, now, 0, null);
             }
 
             if ((profile.Direction & SyncEntityDirection.Import) == SyncEntityDirection.Import)
             {
                 SyncInventoryExternalResets();
                 var now = DateTime.UtcNow;
-                SyncService.SetEntitySyncStatus(SyncEntityName.Inventory, now, null, now, 0, null);
+                SyncService.SetEntitySyncStatus(SyncEntityName.Inventory, null, null, now, 0, null);
             }
         }
 
@@ -1580,6 +1589,10 @@ namespace QBPOSHooks.v9
 
                 foreach (var change in changes)
                 {
+                    if (_cancelled)
+                    {
+                        break;
+                    }
                     syncProgress.Increment(1);
                     // The mark becomes the LastChange of the last notice handled, not the largest
                     // one, so it depends on the order in which the notices arrive.
@@ -1625,12 +1638,18 @@ namespace QBPOSHooks.v9
                             }
                             ++updateCnt;
                         }
+                        else
+                        {
+                            ++errorCnt;
+                        }
                 } // Loop Inventory Transactions
 
                 _log.TraceMessage(TraceLevel.Status, "Inventory transaction sync from director {3}: Processed: {0}, Updates: {1}, Errors: {2}", processCnt, updateCnt, errorCnt, _cancelled ? "cancelled" : "complete");
                 syncProgress.Increment(syncProgress.Maximum - syncProgress.Value);
-
+                if (errorCnt == 0 && !_cancelled)
+                {
                     SyncService.SetEntitySyncStatus(SyncEntityName.Inventory, lastSyncDate, null, null);
+                }
             }
             catch (Exception e)
             {
