@@ -1,6 +1,5 @@
 using System;
 using System.Xml.Linq;
-using LorlaVel.POSConnector.Core;
 using LorlaVel.VSFramework.DataSync;
 using Intuit.QBPOS.AddonContracts;
 
@@ -57,9 +56,7 @@ namespace QBPOSHooks.v9
 				return 0;
 			}
 
-			long newListId = rs.Element("CustomerRet").GetQBInt64("ListID");
-
-			return newListId;
+			return rs.Element("CustomerRet").GetQBInt64("ListID");
 		}
 
 		/// <summary>
@@ -334,8 +331,7 @@ namespace QBPOSHooks.v9
 			{
 				// Enum.Parse is case-sensitive here and also accepts numeric strings, so "3"
 				// parses to whatever member has that value. Parse failures become null.
-				CustomerTypes val = (CustomerTypes)Enum.Parse(typeof(CustomerTypes), value);
-				return val;
+				return (CustomerTypes)Enum.Parse(typeof(CustomerTypes), value);
 			}
 			catch
 			{

@@ -1,6 +1,5 @@
 namespace QBPOSHooks.v9
 {
-    using System;
     using System.Xml.Linq;
 
     using LorlaVel.VSFramework.DataSync;
@@ -22,13 +21,13 @@ namespace QBPOSHooks.v9
         /// </summary>
         public string AddQBInventoryAdjustment(TraceLog log, int storeNumber, InventoryTransactionEx trans)
         {
-            var root1 = new XElement("QBPOSXML");
-            var req1 = new XElement("QBPOSXMLMsgsRq");
-            root1.Add(req1);
-            req1.Add(new XAttribute("onError", "stopOnError"));
+            var root = new XElement("QBPOSXML");
+            var message = new XElement("QBPOSXMLMsgsRq");
+            root.Add(message);
+            message.Add(new XAttribute("onError", "stopOnError"));
 
             var add = new XElement("InventoryQtyAdjustmentAdd");
-            req1.Add(new XElement("InventoryQtyAdjustmentAddRq",
+            message.Add(new XElement("InventoryQtyAdjustmentAddRq",
                 new XAttribute("requestID", "1"),
                 add
                 ));
@@ -77,20 +76,18 @@ namespace QBPOSHooks.v9
             }
 
             // Unlike the query methods, this one checks for a null response before parsing.
-            var res = Service.ProcessRequest(@"<?xml version=""1.0"" ?><?qbposxml version=""3.0""?>" + root1.ToString());
-            if (res == null)
+            var response = Service.ProcessRequest(@"<?xml version=""1.0"" ?><?qbposxml version=""3.0""?>" + root.ToString());
+            if (response == null)
             {
                 return null;
             }
-            var XML = XElement.Parse(res, LoadOptions.PreserveWhitespace);
-            var res2 = XML.Element("QBPOSXMLMsgsRs").Element("InventoryQtyAdjustmentAddRs");
-            if (res2.Attribute("statusCode").Value != "0")
+            var responseXml = XElement.Parse(response, LoadOptions.PreserveWhitespace);
+            var addResult = responseXml.Element("QBPOSXMLMsgsRs").Element("InventoryQtyAdjustmentAddRs");
+            if (addResult.Attribute("statusCode").Value != "0")
             {
                 return null;
             }
-            var res3 = res2.Element("InventoryQtyAdjustmentRet");
-            var txnId = res3.GetQBString("TxnID");
-            return txnId;
+            return addResult.Element("InventoryQtyAdjustmentRet").GetQBString("TxnID");
         }
 
         /// <summary>
@@ -99,29 +96,27 @@ namespace QBPOSHooks.v9
         /// </summary>
         public XElement FindQBInventory(string listId)
         {
-            var root1 = new XElement("QBPOSXML");
-            var req1 = new XElement("QBPOSXMLMsgsRq");
-            root1.Add(req1);
-            req1.Add(new XAttribute("onError", "stopOnError"));
+            var root = new XElement("QBPOSXML");
+            var message = new XElement("QBPOSXMLMsgsRq");
+            root.Add(message);
+            message.Add(new XAttribute("onError", "stopOnError"));
 
             var query = new XElement("InventoryQtyAdjustmentQueryRq");
-            req1.Add(query);
+            message.Add(query);
 
             query.Add(new XAttribute("requestID", "1"));
             query.Add(new XAttribute("iterator", "Start"));
             query.Add(new XElement("MaxReturned", "100"));
             query.Add(new XElement("TxnID", listId));
 
-            var payload1 = "<?xml version=\"1.0\" ?><?qbposxml version=\"3.0\"?>" + root1.ToString();
-            var result = Service.ProcessRequest(payload1);
-            var xml = XElement.Parse(result, LoadOptions.PreserveWhitespace);
-            var qRS = xml.Element("QBPOSXMLMsgsRs").Element("InventoryQtyAdjustmentQueryRs");
-            if (qRS.Attribute("statusCode").Value != "0")
+            var response = Service.ProcessRequest("<?xml version=\"1.0\" ?><?qbposxml version=\"3.0\"?>" + root.ToString());
+            var responseXml = XElement.Parse(response, LoadOptions.PreserveWhitespace);
+            var queryResult = responseXml.Element("QBPOSXMLMsgsRs").Element("InventoryQtyAdjustmentQueryRs");
+            if (queryResult.Attribute("statusCode").Value != "0")
             {
                 return null;
             }
-            var qRet = qRS.Element("InventoryQtyAdjustmentRet");
-            return qRet;
+            return queryResult.Element("InventoryQtyAdjustmentRet");
         }
 
         /// <summary>
@@ -130,13 +125,13 @@ namespace QBPOSHooks.v9
         /// </summary>
         public string FindQBInventoryTxnId(string storeNumber, string transactionNumber)
         {
-            var root1 = new XElement("QBPOSXML");
-            var req1 = new XElement("QBPOSXMLMsgsRq");
-            root1.Add(req1);
-            req1.Add(new XAttribute("onError", "stopOnError"));
+            var root = new XElement("QBPOSXML");
+            var message = new XElement("QBPOSXMLMsgsRq");
+            root.Add(message);
+            message.Add(new XAttribute("onError", "stopOnError"));
 
             var query = new XElement("InventoryQtyAdjustmentQueryRq");
-            req1.Add(query);
+            message.Add(query);
 
             query.Add(new XAttribute("requestID", "1"));
             query.Add(new XAttribute("iterator", "Start"));
@@ -150,16 +145,14 @@ namespace QBPOSHooks.v9
                 new XElement("StoreNumber", storeNumber)
                 ));
 
-            var payload1 = "<?xml version=\"1.0\" ?><?qbposxml version=\"3.0\"?>" + root1.ToString();
-            var result = Service.ProcessRequest(payload1);
-            var xml = XElement.Parse(result, LoadOptions.PreserveWhitespace);
-            var qRS = xml.Element("QBPOSXMLMsgsRs").Element("InventoryQtyAdjustmentQueryRs");
-            if (qRS.Attribute("statusCode").Value != "0")
+            var response = Service.ProcessRequest("<?xml version=\"1.0\" ?><?qbposxml version=\"3.0\"?>" + root.ToString());
+            var responseXml = XElement.Parse(response, LoadOptions.PreserveWhitespace);
+            var queryResult = responseXml.Element("QBPOSXMLMsgsRs").Element("InventoryQtyAdjustmentQueryRs");
+            if (queryResult.Attribute("statusCode").Value != "0")
             {
                 return null;
             }
-            var qRet = qRS.Element("InventoryQtyAdjustmentRet");
-            return qRet.GetQBString("TxnID");
+            return queryResult.Element("InventoryQtyAdjustmentRet").GetQBString("TxnID");
         }
     }
 }

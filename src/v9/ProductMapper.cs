@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using LorlaVel.VSFramework.DataSync;
 using System.Xml.Linq;
-using System.Diagnostics;
 using Intuit.QBPOS.AddonContracts;
-using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 
 namespace QBPOSHooks.v9
@@ -340,7 +337,7 @@ namespace QBPOSHooks.v9
             // 		QBPOS customers enter descriptions in several ways. Descriptions may combine 
             // 		sales terms, marketing information, and other useful data. QBPOS breaks these 
             // 		blocks of descriptions into two text blocks called Primary Description and 
-            // 		Secondary Description. Wd3Desc fields are provided for symmetry: QBPOS offers 
+            // 		Secondary Description. WebDesc fields are provided for symmetry: QBPOS offers 
             // 		function and display for Web Alias as well.
             //
             //
@@ -457,16 +454,16 @@ namespace QBPOSHooks.v9
 
             var outDoc = XElement.Parse(output, LoadOptions.PreserveWhitespace);
             var rsMsgsEl = outDoc.Element("QBPOSXMLMsgsRs");
-            var accountAddEl = rsMsgsEl.Element("ItemInventoryAddRs");
+            var addResult = rsMsgsEl.Element("ItemInventoryAddRs");
             // A non-zero statusCode means the add failed. With onError set to stopOnError there is
             // only one request, so this one response holds the whole result.
-            if (accountAddEl.Attribute("statusCode").Value != "0")
+            if (addResult.Attribute("statusCode").Value != "0")
             {
                 log.TraceMessage(TraceLevel.Error, "Add product ({0}) failed.", product.LookupCode);
                 return null;
             }
 
-            var productId = accountAddEl.Element("ItemInventoryRet").GetQBString("ListID");
+            var productId = addResult.Element("ItemInventoryRet").GetQBString("ListID");
             if (productId == null)
             {
                 log.TraceMessage(TraceLevel.Error, "Add product ({0}) failed.", product.LookupCode);
@@ -531,7 +528,7 @@ namespace QBPOSHooks.v9
             // 		QBPOS customers enter descriptions in several ways. Descriptions may combine 
             // 		sales terms, marketing information, and other useful data. QBPOS breaks these 
             // 		blocks of descriptions into two text blocks called Primary Description and 
-            // 		Secondary Description. Wd3Desc fields are provided for symmetry: QBPOS offers 
+            // 		Secondary Description. WebDesc fields are provided for symmetry: QBPOS offers 
             // 		function and display for Web Alias as well.
 
             itemInventoryModEl.Add(new XElement("Desc1", EnforceStringSize(product.CoreContent.Name, 30)));
@@ -626,8 +623,8 @@ namespace QBPOSHooks.v9
             string output = Service.ProcessRequest(@"<?xml version=""1.0"" ?><?qbposxml version=""3.0""?>" + request.ToString());
             var outDoc = XElement.Parse(output, LoadOptions.PreserveWhitespace);
             var rsMsgsEl = outDoc.Element("QBPOSXMLMsgsRs");
-            var accountModEl = rsMsgsEl.Element("ItemInventoryModRs");
-            if (accountModEl.Attribute("statusCode").Value != "0")
+            var modResult = rsMsgsEl.Element("ItemInventoryModRs");
+            if (modResult.Attribute("statusCode").Value != "0")
             {
                 log.TraceMessage(TraceLevel.Error, "Unable to update product {0}.", product.LookupCode);
                 return false;
@@ -741,13 +738,7 @@ namespace QBPOSHooks.v9
                 return null;
             }
 
-            var productEl = queryResult.Element("ItemInventoryRet");
-            if (productEl == null)
-            {
-                return null;
-            }
-
-            return productEl;
+            return queryResult.Element("ItemInventoryRet");
         }
 
         /// <summary>

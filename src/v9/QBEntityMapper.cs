@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Xml.Linq;
 
@@ -34,8 +33,7 @@ namespace QBPOSHooks.v9
         /// </summary>
         protected static string GetExternalPropertyName(SyncProfile profile, SyncEntityName entity, string lorlavelName)
         {
-            SyncPropertyMapCollection propMaps = profile.PropertyMaps;
-            foreach (SyncPropertyMap propMap in propMaps)
+            foreach (SyncPropertyMap propMap in profile.PropertyMaps)
             {
                 if (propMap.LorlaVelProperty == lorlavelName)
                 {
@@ -49,7 +47,7 @@ namespace QBPOSHooks.v9
         /// Only extensions with OwnerID "0" count; the first one whose name matches supplies the
         /// value, and null means no such field.
         /// </summary>
-        protected static decimal? GetCustomDataDecimal(System.Xml.Linq.XElement element, string extName)
+        protected static decimal? GetCustomDataDecimal(XElement element, string extName)
         {
             var customFields = element.Elements("DataExtRet");
             foreach (var field in customFields)
@@ -66,7 +64,7 @@ namespace QBPOSHooks.v9
             return null;
         }
 
-        protected static string GetCustomDataString(System.Xml.Linq.XElement element, string extName)
+        protected static string GetCustomDataString(XElement element, string extName)
         {
             var customFields = element.Elements("DataExtRet");
             foreach (var field in customFields)
@@ -89,30 +87,30 @@ namespace QBPOSHooks.v9
         /// </summary>
         protected bool SetCustomData(string entityType, string listId, string propertyName, string propertyValue)
         {
-            var root1 = new XElement("QBPOSXML");
-            var req1 = new XElement("QBPOSXMLMsgsRq");
-            root1.Add(req1);
-            req1.Add(new XAttribute("onError", "stopOnError"));
+            var root = new XElement("QBPOSXML");
+            var message = new XElement("QBPOSXMLMsgsRq");
+            root.Add(message);
+            message.Add(new XAttribute("onError", "stopOnError"));
 
-            var add = new XElement("DataExtMod");
-            req1.Add(new XElement("DataExtModRq",
+            var mod = new XElement("DataExtMod");
+            message.Add(new XElement("DataExtModRq",
                 new XAttribute("requestID", "1"),
-                add
+                mod
                 ));
 
-            add.Add(new XElement("OwnerID", "0"));
-            add.Add(new XElement("ListDataExtType", entityType));
-            add.Add(new XElement("DataExtName", propertyName));
-            add.Add(new XElement("ListObjRef", new XElement("ListID", listId)));
-            add.Add(new XElement("DataExtType", "STR255"));
-            add.Add(new XElement("DataExtValue", EnforceStringSize(propertyValue, 255)));
+            mod.Add(new XElement("OwnerID", "0"));
+            mod.Add(new XElement("ListDataExtType", entityType));
+            mod.Add(new XElement("DataExtName", propertyName));
+            mod.Add(new XElement("ListObjRef", new XElement("ListID", listId)));
+            mod.Add(new XElement("DataExtType", "STR255"));
+            mod.Add(new XElement("DataExtValue", EnforceStringSize(propertyValue, 255)));
 
-            var res1 = Service.ProcessRequest("<?xml version=\"1.0\" ?><?qbposxml version=\"3.0\"?>" + root1.ToString());
+            var response = Service.ProcessRequest("<?xml version=\"1.0\" ?><?qbposxml version=\"3.0\"?>" + root.ToString());
 
-            var XML1 = XElement.Parse(res1, LoadOptions.PreserveWhitespace);
-            var res21 = XML1.Element("QBPOSXMLMsgsRs").Element("DataExtModRs");
+            var responseXml = XElement.Parse(response, LoadOptions.PreserveWhitespace);
+            var modResult = responseXml.Element("QBPOSXMLMsgsRs").Element("DataExtModRs");
             // Any status code other than "0" is treated as failure.
-            if (res21.Attribute("statusCode").Value != "0")
+            if (modResult.Attribute("statusCode").Value != "0")
             {
                 return false;
             }

@@ -1,6 +1,4 @@
-using System;
 using Intuit.QBPOS.AddonContracts;
-using System.ComponentModel.Composition;
 using System.Xml.Linq;
 
 namespace QBPOSHooks.v9
@@ -41,16 +39,16 @@ namespace QBPOSHooks.v9
 			string responseData = Service.ProcessRequest( "<?xml version=\"1.0\" ?><?qbposxml version=\"3.0\"?>" + qbRequest.ToString() );
 			// Parsing keeps whitespace, so text read from the response is not trimmed by the
 			// parser.
-			XElement QBPOSXML = XElement.Parse( responseData, LoadOptions.PreserveWhitespace );
+			XElement responseXml = XElement.Parse( responseData, LoadOptions.PreserveWhitespace );
 
-			XElement Response = QBPOSXML.Element( "QBPOSXMLMsgsRs" ).Element( "CompanyQueryRs" );
+			XElement response = responseXml.Element( "QBPOSXMLMsgsRs" ).Element( "CompanyQueryRs" );
 			// A nonzero status leaves QBStoreCode null and QBStoreNumber zero rather than
 			// throwing.
-			if( Response.Attribute( "statusCode" ).Value != "0" )
-                return;
-            XElement store = Response.Element( "CompanyRet" );
-						QBStoreCode = store.GetQBString( "StoreCode" );
-						QBStoreNumber = store.GetQBInt32( "StoreNumber" );
+			if( response.Attribute( "statusCode" ).Value != "0" )
+				return;
+			XElement store = response.Element( "CompanyRet" );
+			QBStoreCode = store.GetQBString( "StoreCode" );
+			QBStoreNumber = store.GetQBInt32( "StoreNumber" );
 		}
 	}
 }

@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Xml.Linq;
 
 using Intuit.QBPOS.AddonContracts;
 using LorlaVel.VSFramework.DataSync;
-using System.ComponentModel.Composition;
 
 namespace QBPOSHooks.v9
 {
@@ -97,36 +95,36 @@ namespace QBPOSHooks.v9
             Decimal tax = 0;
             // One line is built per SalesReceiptItemRet, in document order. The first line later
             // absorbs all rounding remainders.
-            foreach (var itemELement in receiptEl.Elements("SalesReceiptItemRet"))
+            foreach (var itemElement in receiptEl.Elements("SalesReceiptItemRet"))
             {
                 var line = new TransactionLine();
 
                 // ALU is preferred as the lookup code. ItemNumber is used only when ALU is missing
                 // or empty.
-                line.LookupCode = itemELement.GetQBString("ALU");
+                line.LookupCode = itemElement.GetQBString("ALU");
                 if (String.IsNullOrEmpty(line.LookupCode))
-                    line.LookupCode = itemELement.GetQBString("ItemNumber");
-                line.Cost = itemELement.GetQBDecimal("Cost") ?? 0M;
-                line.Description = itemELement.GetQBString("Desc1");
-                line.Quantity = itemELement.GetQBDecimal("Qty") ?? 0M;
+                    line.LookupCode = itemElement.GetQBString("ItemNumber");
+                line.Cost = itemElement.GetQBDecimal("Cost") ?? 0M;
+                line.Description = itemElement.GetQBString("Desc1");
+                line.Quantity = itemElement.GetQBDecimal("Qty") ?? 0M;
                 if (isReturn) line.Quantity = -line.Quantity;
                 // The line Discount is treated as a line total and spread per unit, with a
                 // quantity of 0 divided by 1 instead. Example: Discount 3.00 on Qty 2 gives 1.50
                 // per unit, and a post-discount Price of 8.50 becomes 10.00 pre-discount. A
                 // return's negated quantity divides as its size, so the same holds for returns.
-                line.Discount = (itemELement.GetQBDecimal("Discount") ?? 0M) / (line.Quantity != 0 ? Math.Abs(line.Quantity) : 1);
-                line.Price = (itemELement.GetQBDecimal("Price") ?? 0M) + line.Discount; // QB is post discount price, we use pre discount price
+                line.Discount = (itemElement.GetQBDecimal("Discount") ?? 0M) / (line.Quantity != 0 ? Math.Abs(line.Quantity) : 1);
+                line.Price = (itemElement.GetQBDecimal("Price") ?? 0M) + line.Discount; // QB is post discount price, we use pre discount price
                 line.FullPrice = line.Price;
                 // Line taxes are summed into tax so the header TaxAmount can be reconciled after
                 // the loop.
-                line.Tax = itemELement.GetQBDecimal("ExtendedTax") ?? 0M;
+                line.Tax = itemElement.GetQBDecimal("ExtendedTax") ?? 0M;
                 if (isReturn) line.Tax = -line.Tax;
                 tax += line.Tax;
                 var taxDetail = new TaxDetail()
                 {
                     Tax = line.Tax,
-                    TaxCode = itemELement.GetQBString("TaxCode"),
-                    TaxRate = itemELement.GetQBDecimal("TaxPercentage") ?? 0M,
+                    TaxCode = itemElement.GetQBString("TaxCode"),
+                    TaxRate = itemElement.GetQBDecimal("TaxPercentage") ?? 0M,
                 };
                 // Each line gets exactly one tax detail. The reconciliation below adjusts
                 // TaxDetails[0] and relies on that.
@@ -317,8 +315,7 @@ namespace QBPOSHooks.v9
             if (rs.Attribute("statusCode").Value != "0") return null;
 
             // query the returned set
-            var txns = rs.Element("SalesReceiptRet");
-            return txns;
+            return rs.Element("SalesReceiptRet");
         }
 
         /// <summary>

@@ -1,10 +1,7 @@
 using System;
-using System.Linq;
 using System.Xml.Linq;
 
 using Intuit.QBPOS.AddonContracts;
-using LorlaVel.VSFramework.DataSync;
-using System.ComponentModel.Composition;
 
 namespace QBPOSHooks.v9
 {
@@ -58,8 +55,7 @@ namespace QBPOSHooks.v9
             if (rs.Attribute("statusCode").Value != "0") return null;
 
             // query the returned set
-            var txns = rs.Element("TransferSlipRet");
-            return txns;
+            return rs.Element("TransferSlipRet");
         }
 
         /// <summary>
