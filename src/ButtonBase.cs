@@ -9,7 +9,6 @@ namespace QBPOSHooks
     public abstract class ButtonBase : IDisposable
     {
         private bool _disposed;
-        private EventHandler _canExecuteChanged;
 
         #region Imported Properties
 
@@ -33,37 +32,7 @@ namespace QBPOSHooks
             }
         }
 
-        public event EventHandler CanExecuteChanged
-        {
-            add
-            {
-                // If another thread swapped the delegate between the read and the exchange, the
-                // loop retries so no subscriber is lost.
-                EventHandler handler = _canExecuteChanged;
-                EventHandler handler2;
-                do
-                {
-                    handler2 = handler;
-                    EventHandler handler3 =
-                        (EventHandler) Delegate.Combine(handler2, value);
-                    handler = System.Threading.Interlocked.CompareExchange(ref _canExecuteChanged,
-                        handler3, handler2);
-                } while (handler != handler2);
-            }
-            remove
-            {
-                EventHandler handler = _canExecuteChanged;
-                EventHandler handler2;
-                do
-                {
-                    handler2 = handler;
-                    EventHandler handler3 =
-                        (EventHandler) Delegate.Remove(handler2, value);
-                    handler = System.Threading.Interlocked.CompareExchange(ref _canExecuteChanged,
-                        handler3, handler2);
-                } while (handler != handler2);
-            }
-        }
+        public event EventHandler CanExecuteChanged;
 
 
         #region Destructor
@@ -83,9 +52,7 @@ namespace QBPOSHooks
         {
             // Get our QBPOS parent window so that we can tell
             // our dialog who the parent is.
-            var parent = Process.GetCurrentProcess().MainWindowHandle;
-
-            return parent;
+            return Process.GetCurrentProcess().MainWindowHandle;
         }
 
         protected static DialogResult DisplayDialog(Form frm)
@@ -101,8 +68,7 @@ namespace QBPOSHooks
                 window.AssignHandle(mainWindow);
 
 
-                var dlgResult = frm.ShowDialog(window);
-                return dlgResult;
+                return frm.ShowDialog(window);
             }
             finally
             {

@@ -89,8 +89,7 @@ namespace QBPOSHooks.v9
 
         static IntPtr FindQBPOSParentWindow()
         {
-            IntPtr hWndParent = System.Diagnostics.Process.GetCurrentProcess().MainWindowHandle;
-            return hWndParent;
+            return System.Diagnostics.Process.GetCurrentProcess().MainWindowHandle;
         }
 
         /// <summary>
@@ -105,8 +104,7 @@ namespace QBPOSHooks.v9
             {
                 nw = new NativeWindow();
                 nw.AssignHandle(hWndParent);
-                var rtn = frm.ShowDialog(nw);
-                return rtn;
+                return frm.ShowDialog(nw);
             }
             finally
             {

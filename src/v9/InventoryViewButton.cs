@@ -13,9 +13,7 @@ namespace QBPOSHooks.v9
     /// access point in the Inventory area.
     /// </summary>
     [Export(typeof(IAccessPoint))]
-    [AccessPointMetadata(AccessPoint = (POSAccessPoint.Home),
-                         Area = (POSArea.Inventory)
-        )]
+    [AccessPointMetadata(AccessPoint = POSAccessPoint.Home, Area = POSArea.Inventory)]
     public class InventoryViewButton : AccessPointImpl 
     {
         [Import]
@@ -81,8 +79,7 @@ namespace QBPOSHooks.v9
         /// <returns>The handle of the main POS window.</returns>
         private static IntPtr FindQBPOSParentWindow()
         {
-            IntPtr mainWindow = Process.GetCurrentProcess().MainWindowHandle;
-            return mainWindow;
+            return Process.GetCurrentProcess().MainWindowHandle;
         }
 
         /// <summary>
@@ -99,8 +96,7 @@ namespace QBPOSHooks.v9
                 // it. ReleaseHandle detaches the wrapper without destroying that window.
                 nw = new NativeWindow();
                 nw.AssignHandle(parentWindow);
-                DialogResult res = frm.ShowDialog(nw);
-                return res;
+                return frm.ShowDialog(nw);
             }
             finally
             {

@@ -72,8 +72,7 @@ namespace QBPOSHooks.v9
 
 		private static IntPtr FindQBPOSParentWindow()
 		{
-			IntPtr ptr2 = Process.GetCurrentProcess().MainWindowHandle;
-			return ptr2;
+			return Process.GetCurrentProcess().MainWindowHandle;
 		}
 
 		/// <summary>
@@ -125,7 +124,6 @@ namespace QBPOSHooks.v9
 			}
 
 			_customerId = listId;
-			return;
 		}
 
 		private void BeforeSelectCustomer(object sender, System.ComponentModel.CancelEventArgs e)

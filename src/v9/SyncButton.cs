@@ -40,8 +40,7 @@ namespace QBPOSHooks.v9
         {
             // Returns zero when the process has no visible main window, and the dialog then has no
             // real owner.
-            var id = Process.GetCurrentProcess().MainWindowHandle;
-            return id;
+            return Process.GetCurrentProcess().MainWindowHandle;
         }
 
         static DialogResult DisplayDialog(Form frm)
@@ -54,12 +53,7 @@ namespace QBPOSHooks.v9
                 // Wrapping the host's main window handle makes the dialog modal to it, so it stays
                 // above the desktop and blocks it.
                 wnd.AssignHandle(hwnd);
-                DialogResult dr = frm.ShowDialog(wnd);
-                return dr;
-            }
-            catch (System.Exception)
-            {
-                throw;
+                return frm.ShowDialog(wnd);
             }
             finally
             {
