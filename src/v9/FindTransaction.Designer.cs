@@ -33,7 +33,7 @@ namespace QBPOSHooks.v9
             this.transactionTypeComboBox = new System.Windows.Forms.ComboBox();
             this.transactionNumberLabel = new System.Windows.Forms.Label();
             this.transactionNumberTextBox = new System.Windows.Forms.TextBox();
-            this.transactionIdNumber = new System.Windows.Forms.Label();
+            this.transactionIdLabel = new System.Windows.Forms.Label();
             this.transactionIdTextBox = new System.Windows.Forms.TextBox();
             this.okButton = new System.Windows.Forms.Button();
             this.cancelButton = new System.Windows.Forms.Button();
@@ -79,14 +79,14 @@ namespace QBPOSHooks.v9
             this.transactionNumberTextBox.TabIndex = 3;
             this.transactionNumberTextBox.TextChanged += new System.EventHandler(this.transactionNumberTextBox_TextChanged);
             // 
-            // transactionIdNumber
+            // transactionIdLabel
             // 
-            this.transactionIdNumber.AutoSize = true;
-            this.transactionIdNumber.Location = new System.Drawing.Point(32, 149);
-            this.transactionIdNumber.Name = "transactionIdNumber";
-            this.transactionIdNumber.Size = new System.Drawing.Size(91, 16);
-            this.transactionIdNumber.TabIndex = 4;
-            this.transactionIdNumber.Text = "Transaction ID";
+            this.transactionIdLabel.AutoSize = true;
+            this.transactionIdLabel.Location = new System.Drawing.Point(32, 149);
+            this.transactionIdLabel.Name = "transactionIdLabel";
+            this.transactionIdLabel.Size = new System.Drawing.Size(91, 16);
+            this.transactionIdLabel.TabIndex = 4;
+            this.transactionIdLabel.Text = "Transaction ID";
             // 
             // transactionIdTextBox
             // 
@@ -169,7 +169,7 @@ namespace QBPOSHooks.v9
             this.Controls.Add(this.cancelButton);
             this.Controls.Add(this.okButton);
             this.Controls.Add(this.transactionIdTextBox);
-            this.Controls.Add(this.transactionIdNumber);
+            this.Controls.Add(this.transactionIdLabel);
             this.Controls.Add(this.transactionNumberTextBox);
             this.Controls.Add(this.transactionNumberLabel);
             this.Controls.Add(this.transactionTypeComboBox);
@@ -192,7 +192,7 @@ namespace QBPOSHooks.v9
         private System.Windows.Forms.ComboBox transactionTypeComboBox;
         private System.Windows.Forms.Label transactionNumberLabel;
         private System.Windows.Forms.TextBox transactionNumberTextBox;
-        private System.Windows.Forms.Label transactionIdNumber;
+        private System.Windows.Forms.Label transactionIdLabel;
         private System.Windows.Forms.TextBox transactionIdTextBox;
         private System.Windows.Forms.Button okButton;
         private System.Windows.Forms.Button cancelButton;

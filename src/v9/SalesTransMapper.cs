@@ -79,8 +79,8 @@ namespace QBPOSHooks.v9
                 txn.Country = billInfo.GetQBString("Country");
                 txn.Phone1 = billInfo.GetQBString("Phone1");
                 txn.Phone2 = billInfo.GetQBString("Phone2");
-            } 
-           return txn;
+            }
+            return txn;
         }
 
         /// <summary>

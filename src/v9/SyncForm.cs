@@ -266,7 +266,7 @@ namespace QBPOSHooks.v9
             this.Margin = new System.Windows.Forms.Padding(3, 4, 3, 4);
             this.Name = "SyncForm";
             this.Text = "Veltrix QuickLink™ for QuickBooks POS";
-            this.Load += new System.EventHandler(this.SyncTransactionForm_Load);
+            this.Load += new System.EventHandler(this.SyncForm_Load);
             this.pnlHeader.ResumeLayout(false);
             this.pnlHeader.PerformLayout();
             ((System.ComponentModel.ISupportInitialize)(this.PictureBox1)).EndInit();
@@ -299,7 +299,7 @@ namespace QBPOSHooks.v9
         private int Processed { get; set; }
         private int Updated { get; set; }
         private int Errors { get; set; }
-                #endregion
+        #endregion
 
         public SyncForm(IRequestProcessor service)
         {
@@ -687,9 +687,9 @@ namespace QBPOSHooks.v9
                         // The business key is the store id and the POS TxnID joined by a dot, for
                         // example store 12 and TxnID "A1" give "12.A1". It is the only duplicate
                         // check before submitting.
-                        var bussKey = store.Id + "." + txnId;
+                        var businessKey = store.Id + "." + txnId;
 
-                        var transId = SyncService.TransactionIdFromBusinessKey(bussKey);
+                        var transId = SyncService.TransactionIdFromBusinessKey(businessKey);
                         // The receipt already exists in the service, so it is not resubmitted. The
                         // mark still moves past it so later runs start after it.
                         if (transId != 0)
@@ -702,7 +702,7 @@ namespace QBPOSHooks.v9
                             continue;
                         }
 
-                        var trans = SalesTransMapper.LoadQBTransaction(store.Id, deviceId, bussKey, item);
+                        var trans = SalesTransMapper.LoadQBTransaction(store.Id, deviceId, businessKey, item);
 
                         ProblemReport[] reports;
                         var returnTrans = SyncService.SubmitTransaction(trans, false, true, true,  out reports);
@@ -751,7 +751,7 @@ namespace QBPOSHooks.v9
 
  
 
-        private void SyncTransactionForm_Load(object sender, EventArgs e)
+        private void SyncForm_Load(object sender, EventArgs e)
         {
             string version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
             versionLabel.Text = "Version: " + version;
@@ -769,14 +769,14 @@ namespace QBPOSHooks.v9
             {
                 return;
             }
-			statusLabel.Text = "Status: Synchronizing customers...";
+            statusLabel.Text = "Status: Synchronizing customers...";
             _log.TraceMessage(TraceLevel.Status, "Synchronizing customer - starting.");
 
-			syncProgress.Value = 0;
-			int errorCnt = 0;
+            syncProgress.Value = 0;
+            int errorCnt = 0;
             int updateCnt = 0;
             int processCnt = 0;
-			Application.DoEvents();
+            Application.DoEvents();
             try
             {
                 string iteratorKey = null;
@@ -839,7 +839,7 @@ namespace QBPOSHooks.v9
                         var dateTime = item.GetQBTime("TimeModified");
                         var timeModified = dateTime.Value.ToUniversalTime();
 
-                       // Check if qb customer exists given list id - if no match, then check account number...
+                        // Check if qb customer exists given list id - if no match, then check account number...
                         int bCustomerId = SyncService.CustomerIdFromExternalId(item.GetQBString("ListID"));
                         if (bCustomerId != 0 && profile.Master != SyncMaster.Master)
                         {
@@ -891,7 +891,7 @@ namespace QBPOSHooks.v9
 
                         ++updateCnt;
                     }
-                } while (count > 0 &&  !_cancelled);
+                } while (count > 0 && !_cancelled);
                 _log.TraceMessage(TraceLevel.Status, "Customer sync {3}: Processed: {0}, Updates: {1}, Errors: {2}", processCnt, updateCnt, errorCnt, _cancelled ? "cancelled" : "complete");
                 syncProgress.Increment(syncProgress.Maximum - syncProgress.Value);
                 if (errorCnt == 0 && !_cancelled)
@@ -1011,7 +1011,7 @@ namespace QBPOSHooks.v9
                         else
                         {
                             productId = item.GetQBString("ItemNumber");
-                       }
+                        }
                       
                         var dateTime = item.GetQBTime("TimeModified");
 
@@ -1069,7 +1069,7 @@ namespace QBPOSHooks.v9
                         }
                         ++updateCnt;
                     }
-                } while (count > 0 &&  !_cancelled);
+                } while (count > 0 && !_cancelled);
                 _log.TraceMessage(TraceLevel.Status, "Product sync to director {3}: Processed: {0}, Updates: {1}, Errors: {2}", processCnt, updateCnt, errorCnt, _cancelled ? "cancelled" : "complete");
                 syncProgress.Increment(syncProgress.Maximum - syncProgress.Value);
                 if (errorCnt == 0 && !_cancelled)
@@ -1210,14 +1210,13 @@ namespace QBPOSHooks.v9
                                     continue;
                                 }
 
-                                var updateProuct = ProductMapper.UpdateQBProduct(profile, product.ExternalId, product, _log);
-                                if (!updateProuct)
+                                if (!ProductMapper.UpdateQBProduct(profile, product.ExternalId, product, _log))
                                 {
                                     errorCnt++;
                                     continue;
                                 }
                                 ++updateCnt;
-                             }
+                            }
                         }
                         else
                         {
@@ -1232,11 +1231,11 @@ namespace QBPOSHooks.v9
                                         errorCnt++;
                                         continue;
                                     }
-                                     if (!ProductMapper.UpdateQBProduct(profile, productId, product, _log))
-                                     {
-                                         errorCnt++;
-                                         continue;
-                                     }
+                                    if (!ProductMapper.UpdateQBProduct(profile, productId, product, _log))
+                                    {
+                                        errorCnt++;
+                                        continue;
+                                    }
                                 }
                             }
                             else
@@ -1256,7 +1255,7 @@ namespace QBPOSHooks.v9
                             {
                                 errorCnt++;
                                 continue;
-                             }
+                            }
                             SyncService.SetProductExternalId(product.Id, productId);
                             ++updateCnt;
                         }
@@ -1404,15 +1403,13 @@ namespace QBPOSHooks.v9
             if ((profile.Direction & SyncEntityDirection.Export) == SyncEntityDirection.Export)
             {
                 SyncInventoryTransactionsFromDirector(profile);
-                var now = DateTime.UtcNow;
-                SyncService.SetEntitySyncStatus(SyncEntityName.Inventory, null, null, now, 0, null);
+                SyncService.SetEntitySyncStatus(SyncEntityName.Inventory, null, null, DateTime.UtcNow, 0, null);
             }
 
             if ((profile.Direction & SyncEntityDirection.Import) == SyncEntityDirection.Import)
             {
                 SyncInventoryExternalResets();
-                var now = DateTime.UtcNow;
-                SyncService.SetEntitySyncStatus(SyncEntityName.Inventory, null, null, now, 0, null);
+                SyncService.SetEntitySyncStatus(SyncEntityName.Inventory, null, null, DateTime.UtcNow, 0, null);
             }
         }
 
@@ -1485,8 +1482,8 @@ namespace QBPOSHooks.v9
                                 StoreMapper.QBStoreCode, lookupCode);
                             continue;
                         }
-                        var locat = GetReplicationLocation(store);
-                        if (locat == null)
+                        var location = GetReplicationLocation(store);
+                        if (location == null)
                         {
                             _log.TraceMessage(TraceLevel.Warning, "Unable to get Veltrix inventory location for store {0}, inventory reset will not be sent for {1}.",
                                 StoreMapper.QBStoreCode, lookupCode);
@@ -1500,7 +1497,7 @@ namespace QBPOSHooks.v9
 
                         var trans = new InventoryTransactionEx()
                                         {
-                                            LocationCode = locat.Code,
+                                            LocationCode = location.Code,
                                             SourceStoreCode = store.Code,
                                             Movement = InventoryMovementType.ExternalCount,
                                             OrderId = 0,
@@ -1528,7 +1525,7 @@ namespace QBPOSHooks.v9
                         }
                         ++updateCnt;
                     }
-                } while (count > 0 &&  !_cancelled);
+                } while (count > 0 && !_cancelled);
                 _log.TraceMessage(TraceLevel.Status, "Inventory reset {3}: Processed: {0}, Updates: {1}, Errors: {2}", processCnt, updateCnt, errorCnt, _cancelled ? "cancelled" : "complete");
                 syncProgress.Increment(syncProgress.Maximum - syncProgress.Value);
             }
@@ -1538,8 +1535,8 @@ namespace QBPOSHooks.v9
                 errorCnt++;
             }
             Processed += processCnt;
-           Updated += updateCnt;
-           Errors += errorCnt;
+            Updated += updateCnt;
+            Errors += errorCnt;
         }
 
 
@@ -1626,22 +1623,22 @@ namespace QBPOSHooks.v9
                         continue;
                     }
 
-                        // The QBPOS adjustment id is stored back as "InvAdj/" plus the id. The
-                        // ExternalId check above then skips this transaction on later runs.
-                        var externalId = InvTransMapper.AddQBInventoryAdjustment(_log, StoreMapper.QBStoreNumber, trans);
-                        if (externalId != null)
+                    // The QBPOS adjustment id is stored back as "InvAdj/" plus the id. The
+                    // ExternalId check above then skips this transaction on later runs.
+                    var externalId = InvTransMapper.AddQBInventoryAdjustment(_log, StoreMapper.QBStoreNumber, trans);
+                    if (externalId != null)
+                    {
+                        // Check success..
+                        if (!SyncService.SetInventoryTransactionExternalId(trans.Id, "InvAdj/" + externalId))
                         {
-                            // Check success..
-                            if (!SyncService.SetInventoryTransactionExternalId(trans.Id, "InvAdj/" + externalId))
-                            {
-                                _log.TraceMessage(TraceLevel.Warning, "Unable to set external id {0} on transaction {1}.", "InvAdj/" + externalId, trans.Id);
-                            }
-                            ++updateCnt;
+                            _log.TraceMessage(TraceLevel.Warning, "Unable to set external id {0} on transaction {1}.", "InvAdj/" + externalId, trans.Id);
                         }
-                        else
-                        {
-                            ++errorCnt;
-                        }
+                        ++updateCnt;
+                    }
+                    else
+                    {
+                        ++errorCnt;
+                    }
                 } // Loop Inventory Transactions
 
                 _log.TraceMessage(TraceLevel.Status, "Inventory transaction sync from director {3}: Processed: {0}, Updates: {1}, Errors: {2}", processCnt, updateCnt, errorCnt, _cancelled ? "cancelled" : "complete");
@@ -1727,14 +1724,14 @@ namespace QBPOSHooks.v9
             }
         }
 
-                /// <summary>
-                /// While a sync is running, the Cancel click only raises the flag; the running loop
-                /// sees it when DoEvents returns. Setting DialogResult back to None keeps the
-                /// dialog open, because the button's own DialogResult of Cancel would close it.
-                /// When idle, that DialogResult closes the form. Escape works the same way through
-                /// CancelButton.
-                /// </summary>
-                private void cancelButton_Click(object sender, EventArgs e)
+        /// <summary>
+        /// While a sync is running, the Cancel click only raises the flag; the running loop
+        /// sees it when DoEvents returns. Setting DialogResult back to None keeps the
+        /// dialog open, because the button's own DialogResult of Cancel would close it.
+        /// When idle, that DialogResult closes the form. Escape works the same way through
+        /// CancelButton.
+        /// </summary>
+        private void cancelButton_Click(object sender, EventArgs e)
         {
             if (_processing)
             {

@@ -190,7 +190,7 @@ namespace QBPOSHooks.v9
         {
             // This returns the internal list itself, not a copy. Later messages show up in it, and
             // Clear empties it.
-            return (this._logs);
+            return this._logs;
         }
 
         #endregion Public instance methods
