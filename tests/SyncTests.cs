@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Windows.Forms;
 using LorlaVel.VSFramework.DataSync;
 using Xunit;
 using static Tests.Scratch;
@@ -169,10 +170,10 @@ namespace Tests
             Ui.Drive(() => scratch.Host.AccessPoint("lorlaVel Synchronization").Execute(null),
                 form =>
                 {
-                    Assert.ThrowsAny<InvalidOperationException>(() => form.Get<System.Windows.Forms.Button>("syncButton").PerformClick());
-                    Assert.True(form.Get<System.Windows.Forms.Button>("syncButton").Enabled);
-                    form.Get<System.Windows.Forms.Button>("cancelButton").PerformClick();
-                    Assert.Equal(System.Windows.Forms.DialogResult.Cancel, form.DialogResult);
+                    Assert.ThrowsAny<InvalidOperationException>(() => form.Get<Button>("syncButton").PerformClick());
+                    Assert.True(form.Get<Button>("syncButton").Enabled);
+                    form.Get<Button>("cancelButton").PerformClick();
+                    Assert.Equal(DialogResult.Cancel, form.DialogResult);
                 });
         }
 
@@ -186,18 +187,18 @@ namespace Tests
             Ui.Drive(() => scratch.Host.AccessPoint("lorlaVel Synchronization").Execute(null),
                 form =>
                 {
-                    form.Get<System.Windows.Forms.CheckBox>("syncSalesTransCheckBox").Checked = false;
-                    form.Get<System.Windows.Forms.CheckBox>("syncInventoryTransCheckBox").Checked = false;
-                    form.Get<System.Windows.Forms.CheckBox>("syncCustomerCheckBox").Checked = true;
-                    form.Get<System.Windows.Forms.Button>("syncButton").PerformClick();
-                    Assert.StartsWith("Status: Complete", form.Get<System.Windows.Forms.Label>("statusLabel").Text);
-                    form.Get<System.Windows.Forms.Button>("logButton").PerformClick();
-                    form.Get<System.Windows.Forms.Button>("cancelButton").PerformClick();
+                    form.Get<CheckBox>("syncSalesTransCheckBox").Checked = false;
+                    form.Get<CheckBox>("syncInventoryTransCheckBox").Checked = false;
+                    form.Get<CheckBox>("syncCustomerCheckBox").Checked = true;
+                    form.Get<Button>("syncButton").PerformClick();
+                    Assert.StartsWith("Status: Complete", form.Get<Label>("statusLabel").Text);
+                    form.Get<Button>("logButton").PerformClick();
+                    form.Get<Button>("cancelButton").PerformClick();
                 },
                 messageBox => messageBox.Close(),
                 logViewer =>
                 {
-                    log = logViewer.Get<System.Windows.Forms.ListBox>("logListBox").Items.Cast<string>().ToArray();
+                    log = logViewer.Get<ListBox>("logListBox").Items.Cast<string>().ToArray();
                     logViewer.Close();
                 });
 
