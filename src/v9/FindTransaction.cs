@@ -107,7 +107,7 @@ namespace QBPOSHooks.v9
             switch (transactionTypeComboBox.SelectedItem.ToString())
             {
                 case "Sale":
-                    transactionIdTextBox.Text = SalesTransMapper.FindQBInventoryTxnId(storeNumberTextBox.Text,
+                    transactionIdTextBox.Text = SalesTransMapper.FindQBSalesTxnId(storeNumberTextBox.Text,
                         transactionNumberTextBox.Text);
                     break;
                 case "Transfer":

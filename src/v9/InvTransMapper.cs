@@ -91,10 +91,9 @@ namespace QBPOSHooks.v9
         }
 
         /// <summary>
-        /// Despite the parameter name, the value is sent as a TxnID; returns the first matching
-        /// adjustment, or null on a nonzero status.
+        /// Returns the first adjustment with that TxnID, or null on a nonzero status.
         /// </summary>
-        public XElement FindQBInventory(string listId)
+        public XElement FindQBInventory(string txnId)
         {
             var root = new XElement("QBPOSXML");
             var message = new XElement("QBPOSXMLMsgsRq");
@@ -107,7 +106,7 @@ namespace QBPOSHooks.v9
             query.Add(new XAttribute("requestID", "1"));
             query.Add(new XAttribute("iterator", "Start"));
             query.Add(new XElement("MaxReturned", "100"));
-            query.Add(new XElement("TxnID", listId));
+            query.Add(new XElement("TxnID", txnId));
 
             var response = Service.ProcessRequest("<?xml version=\"1.0\" ?><?qbposxml version=\"3.0\"?>" + root.ToString());
             var responseXml = XElement.Parse(response, LoadOptions.PreserveWhitespace);

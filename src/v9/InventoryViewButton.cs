@@ -57,18 +57,18 @@ namespace QBPOSHooks.v9
         /// </summary>
         public override void Execute(object parameter)
         {
-            InventoryView frmMain = null;
+            InventoryView form = null;
 
             try
             {
-                frmMain = new InventoryView(this.Service);
-                DisplayDialog(frmMain);
+                form = new InventoryView(this.Service);
+                DisplayDialog(form);
             }
             finally
             {
-                if (frmMain != null)
+                if (form != null)
                 {
-                    frmMain.Dispose();
+                    form.Dispose();
                 }
             }
         }

@@ -319,12 +319,12 @@ namespace QBPOSHooks.v9
         }
 
         /// <summary>
-        /// Find a QuickBooks inventory transaction ID based on the store and transaction number.
+        /// Find a QuickBooks sales receipt ID based on the store and transaction number.
         /// </summary>
         /// <param name="storeNumber">The store number of the transaction.</param>
         /// <param name="transactionNumber">The transaction number.</param>
         /// <returns>The TxnID element of the found transaction, or null if no matching transaction is found.</returns>
-        public String FindQBInventoryTxnId(String storeNumber, String transactionNumber)
+        public String FindQBSalesTxnId(String storeNumber, String transactionNumber)
         {
             // build the request document
             XElement doc = new XElement("QBPOSXML");

@@ -18,9 +18,9 @@ namespace QBPOSHooks.v9
         /// <summary>
         /// Retrieve a TransferSlipRet element for the specified QB transaction.
         /// </summary>
-        /// <param name="listId">The TxnID of the transaction in question.</param>
+        /// <param name="txnId">The TxnID of the transaction in question.</param>
         /// <returns>The TransferSlipRet element, or null if no transaction matched.</returns>
-        public XElement FindQBTransfer(String listId)
+        public XElement FindQBTransfer(String txnId)
         {
             // build the request document
             XElement doc = new XElement("QBPOSXML");
@@ -38,7 +38,7 @@ namespace QBPOSHooks.v9
             query.Add(new XElement("MaxReturned", "100"));
 
             // txn id filter
-            query.Add(new XElement("TxnID", listId));
+            query.Add(new XElement("TxnID", txnId));
 
             // process the query request
             var inputXML = "<?xml version=\"1.0\" ?><?qbposxml version=\"3.0\"?>" + doc.ToString();
